@@ -1,0 +1,12 @@
+using System;
+
+namespace XmlSerializer
+{
+	public class IgnoreReadOnlyAttribute : System.Attribute
+	{
+		public IgnoreReadOnlyAttribute()
+		{
+
+		}
+	}
+}
