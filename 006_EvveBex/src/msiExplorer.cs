@@ -29,9 +29,7 @@ namespace EvveBex
         public msiExplorer(string msiPath)
         {
             _msiFile = msiPath;
-            Type t = Type.GetTypeFromProgID("WindowsInstaller.Installer");
-            object obj = Activator.CreateInstance(t);
-            _installer = (Installer)obj;
+            _installer = new Installer();
             // Transact mode keeps changes pending until Commit. Compile commits twice, once after
             // the clearing deletes and once at the end.
             _database = _installer.OpenDatabase(msiPath, MsiDbPersistMode.Transact);
@@ -87,18 +85,16 @@ namespace EvveBex
             f.Close();
         }
         /// <summary>
-        /// The name argument is overwritten by the first Binary row. The file written is therefore
-        /// always that first row's data, whatever name is passed.
+        /// Reads the Binary row whose Name matches and writes its data to a new file.
         /// </summary>
         public void ExtractBinary(string name, string filename)
         {
-            var v = _database.OpenView("Select Data,Name From Binary");
+            var v = _database.OpenView("Select Data,Name From Binary Where Name=?");
             {
-                Record q = null;
+                Record q = makeRec(name);
                 v.Execute(q);
             }
             Record r = v.Fetch();
-            name = r.get_StringData(2);
             MsiReadStream mr = MsiReadStream.msiReadStreamBinary;
             int n = r.get_DataSize(1);
             string s = (string)r.ReadStream(1, n, mr);
