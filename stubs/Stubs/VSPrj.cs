@@ -1,8 +1,12 @@
 // Stand-in for the program's project system (VSPrj), which is far larger than its callers here:
 // only the members that the parts call. A project is a project file; its build outputs are the
-// files under bin/<mode> beside it.
+// files under bin/<mode> beside it, and the project of a component file is the project file of
+// its folder (named after the folder).
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace VSPrj
 {
@@ -14,11 +18,37 @@ namespace VSPrj
             _file = projectFile;
         }
         public string ProjectFile { get { return _file; } }
+        public static LimnorProject ActiveProject { get; set; }
         public string ProjectName { get { return Path.GetFileNameWithoutExtension(_file); } }
+        /// <summary>A GUID that stays the same for the same project file.</summary>
+        public Guid ProjectGuid
+        {
+            get
+            {
+                using (MD5 md5 = MD5.Create())
+                    return new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Path.GetFullPath(_file))));
+            }
+        }
+        public override string ToString()
+        {
+            return ProjectName;
+        }
         public IList<string> GetOutputFiles(string mode)
         {
             string dir = Path.Combine(Path.GetDirectoryName(_file), "bin", mode ?? string.Empty);
             return Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
+        }
+    }
+}
+
+namespace VSPrj
+{
+    public static class LimnorSolution
+    {
+        public static LimnorProject GetProjectByComponentFile(string componentFile)
+        {
+            string dir = Path.GetDirectoryName(Path.GetFullPath(componentFile));
+            return new LimnorProject(Path.Combine(dir, Path.GetFileName(dir) + ".lrproj"));
         }
     }
 }
