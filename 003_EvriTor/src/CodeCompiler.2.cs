@@ -10,10 +10,10 @@ using System.CodeDom;
 using System.Globalization;
 using System.Collections;
 using XmlSerializer;
-using LorvazaDesigner.Web;
-using Lorvaza.WebBuilder;
-using Lorvaza.WebServerBuilder;
-using LorvazaDesigner;
+using LimnorDesigner.Web;
+using Limnor.WebBuilder;
+using Limnor.WebServerBuilder;
+using LimnorDesigner;
 using VSPrj;
 using VPL;
 using ProgElements;
@@ -21,7 +21,7 @@ using WebServerProcessor;
 
 namespace EvriTor
 {
-	partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILorvazaCodeCompiler, IWebServerCompiler
+	partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILimnorCodeCompiler, IWebServerCompiler
 	{
         #region Private methods
         private void convertToAspxWebPage()

@@ -8,26 +8,26 @@ using System.Windows.Forms;
 using EvriTor;
 using MathExp;
 using XmlSerializer;
-using LorvazaDesigner;
+using LimnorDesigner;
 using ProgElements;
 using System.CodeDom.Compiler;
 using System.CodeDom;
 using VSPrj;
-using Lorvaza.Drawing2D;
+using Limnor.Drawing2D;
 using XmlUtility;
 using WindowsUtility;
 using System.Globalization;
 using VPL;
 using System.ServiceModel;
-using LorvazaDesigner.MenuUtil;
+using LimnorDesigner.MenuUtil;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Design;
-using LorvazaDesigner.Property;
-using LorvazaDesigner.ResourcesManager;
-using Lorvaza.Remoting.Host;
-using Lorvaza.WebBuilder;
-using Lorvaza.WebServerBuilder;
+using LimnorDesigner.Property;
+using LimnorDesigner.ResourcesManager;
+using Limnor.Remoting.Host;
+using Limnor.WebBuilder;
+using Limnor.WebServerBuilder;
 using System.Collections.Specialized;
 using MathItem;
 using ProgElements.DesignerView;
@@ -35,7 +35,7 @@ using ProgElements.DesignerModel;
 
 namespace EvriTor
 {
-	partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILorvazaCodeCompiler, IWebServerCompiler
+	partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILimnorCodeCompiler, IWebServerCompiler
 	{
 		#region private methods
 		/// <summary>
@@ -511,9 +511,7 @@ namespace EvriTor
 											}
 										}
 									}
-									// In C#, "\'" is the same string as "'", so this Replace
-									// leaves the text unchanged.
-									resValues.Add(rs.Replace("'", "\'"));
+									resValues.Add(rs.Replace("'", "\\'"));
 									foreach (string lang in langs)
 									{
 										if (!lstResValues.TryGetValue(lang, out resValues))
@@ -561,7 +559,7 @@ namespace EvriTor
 										{
 											rps = rs;
 										}
-										resValues.Add(rps.Replace("'", "\'"));
+										resValues.Add(rps.Replace("'", "\\'"));
 									}
 								}
 							}

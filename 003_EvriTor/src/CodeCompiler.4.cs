@@ -17,38 +17,38 @@ using System.Globalization;
 using System.CodeDom;
 using TraceLog;
 using XmlUtility;
-using LorvazaSqlDatabase;
+using LimnorSqlDatabase;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Binary;
 using WindowsUtility;
-using LorvazaDesigner;
+using LimnorDesigner;
 using System.ComponentModel.Design.Serialization;
 using System.CodeDom.Compiler;
 using MathExp;
 using System.Web.UI;
 using System.Web;
-using Lorvaza.WebServerBuilder;
+using Limnor.WebServerBuilder;
 using CommandRecorder;
 using IxlaNo;
 using HtmlAgilityPack;
 using WindowsManager;
-using Lorvaza.WebBuilder;
+using Limnor.WebBuilder;
 using WebRole;
 using VSPrj.Actions;
 using MathItem;
 using VOM;
 using ExecScript;
-using LorvazaLua;
+using LimnorLua;
 using MathExp.Context;
 using XmlExt;
-using LorvazaWiX;
-using LorvazaRuntimeSetup;
+using LimnorWiX;
+using LimnorRuntimeSetup;
 using IxlaNo.Structure;
 using VPL.ConditionalCompile;
 
 namespace EvriTor
 {
-    partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILorvazaCodeCompiler, IWebServerCompiler
+    partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILimnorCodeCompiler, IWebServerCompiler
     {
         #region Methods
 
@@ -65,7 +65,7 @@ namespace EvriTor
                 HandlerMethodID hi = ta as HandlerMethodID;
                 if (hi != null)
                 {
-                    LorvazaDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LorvazaDesigner.Event.WebClientEventHandlerMethod;
+                    LimnorDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LimnorDesigner.Event.WebClientEventHandlerMethod;
                     if (wcm != null)
                     {
                         // Action instances must be loaded and bound to the shared actions
@@ -112,7 +112,7 @@ namespace EvriTor
                                                     // The receiver's declared type chooses the
                                                     // TypeConverter, so the uploaded string is converted
                                                     // with ConvertFrom into that type before assignment.
-                                                    uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeReferenceExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
+                                                    uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeOfExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
                                                     uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2)));
                                                 }
                                                 else if (_project.ProjectType == EnumProjectType.WebPhp)
@@ -162,7 +162,7 @@ namespace EvriTor
                                 CodeExpression code1 = a.ReturnReceiver.GetReferenceCode(mcUploadedValues, uploadedValuesAspx.Statements, false);
                                 CodeExpression code2 = new CodeMethodInvokeExpression(new CodeVariableReferenceExpression("clientRequest"), "GetStringValue", new CodePrimitiveExpression(sp.DataPassingCodeName));
                                 string varName = string.Format(CultureInfo.InvariantCulture, "c{0}", Guid.NewGuid().GetHashCode().ToString("x", CultureInfo.InvariantCulture));
-                                uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeReferenceExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
+                                uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeOfExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
                                 uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2)));
                             }
                             else if (_project.ProjectType == EnumProjectType.WebPhp)
@@ -196,7 +196,7 @@ namespace EvriTor
                 HandlerMethodID hi = ta as HandlerMethodID;
                 if (hi != null)
                 {
-                    LorvazaDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LorvazaDesigner.Event.WebClientEventHandlerMethod;
+                    LimnorDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LimnorDesigner.Event.WebClientEventHandlerMethod;
                     if (wcm != null)
                     {
                         hi.HandlerMethod.LoadActionInstances();
@@ -352,7 +352,7 @@ namespace EvriTor
                 HandlerMethodID hi = ta as HandlerMethodID;
                 if (hi != null)
                 {
-                    LorvazaDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LorvazaDesigner.Event.WebClientEventHandlerMethod;
+                    LimnorDesigner.Event.WebClientEventHandlerMethod wcm = hi.HandlerMethod as LimnorDesigner.Event.WebClientEventHandlerMethod;
                     if (wcm != null)
                     {
                         // For a handler method, the entry for its task order is created up front,

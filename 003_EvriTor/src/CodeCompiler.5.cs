@@ -571,7 +571,7 @@ namespace EvriTor
                     // stays a bare MethodClass and cmUpload stays empty.
                     MethodClass mcUpload = new MethodClass(_rootClassId);
                     CodeMemberMethod cmUpload = new CodeMemberMethod();
-                    if (_project.ProjectType == EnumProjectType.Asp)
+                    if (_project.ProjectType == EnumProjectType.WebPage)
                     {
                         mcUpload.SetCompilerData(this);
                         mcUpload.MethodID = (uint)Guid.NewGuid().GetHashCode();
@@ -850,7 +850,7 @@ namespace EvriTor
                         // dictionary merges them in key order. The keys are -2 for the upload
                         // statements, -1 for the main method, then task orders, then
                         // taskList.Count+10 for the client callback.
-                        if (_project.ProjectType == EnumProjectType.Asp)
+                        if (_project.ProjectType == EnumProjectType.WebPage)
                         {
                             //assume run on ASP server
                             sectionMethods = new SortedDictionary<int, CodeMemberMethod>();
@@ -867,7 +867,7 @@ namespace EvriTor
                             // task section.
                             serverMethod.ExportCode(this, cmMain, true);
                         }
-                        else if (_project.ProjectType == EnumProjectType.Php)
+                        else if (_project.ProjectType == EnumProjectType.WebPhp)
                         {
                             phpSectionMethods = new SortedDictionary<int, StringCollection>();
                             phpc = new JsMethodCompiler(serverMethod, _rootClassId, Debug, localUploads, true);
@@ -885,7 +885,7 @@ namespace EvriTor
                                 WebClientEventHandlerMethodServerActions ms = hm.HandlerMethod as WebClientEventHandlerMethodServerActions;
                                 if (ms != null)
                                 {
-                                    if (_project.ProjectType == EnumProjectType.Asp)
+                                    if (_project.ProjectType == EnumProjectType.WebPage)
                                     {
                                         // Tasks with the same order share one section method.
                                         // Their statements are added in loop order.
@@ -901,7 +901,7 @@ namespace EvriTor
                                         ms.ExportCode(this, cm, true);
 
                                     }
-                                    else if (_project.ProjectType == EnumProjectType.Php)
+                                    else if (_project.ProjectType == EnumProjectType.WebPhp)
                                     {
                                         if (!phpSectionMethods.TryGetValue(t.TaskOrder, out StringCollection sbm))
                                         {
@@ -934,7 +934,7 @@ namespace EvriTor
                                 IAction actThis = GetPublicAction(t);
                                 if (actThis != null)
                                 {
-                                    if (_project.ProjectType == EnumProjectType.Asp)
+                                    if (_project.ProjectType == EnumProjectType.WebPage)
                                     {
 
                                         if (!sectionMethods.TryGetValue(t.TaskOrder, out CodeMemberMethod cm))
@@ -994,7 +994,7 @@ namespace EvriTor
                                             }
                                         }
                                     }
-                                    else if (_project.ProjectType == EnumProjectType.Php)
+                                    else if (_project.ProjectType == EnumProjectType.WebPhp)
                                     {
                                         if (!phpSectionMethods.TryGetValue(t.TaskOrder, out StringCollection sbm))
                                         {
@@ -1236,7 +1236,7 @@ namespace EvriTor
                             // submissions are kept apart from this block's request.
                             localUploads = new Dictionary<string, StringCollection>();
                             string idClientMethod = string.Format(CultureInfo.InvariantCulture, "{0}_{1}", ea.Event.Name, Guid.NewGuid().GetHashCode().ToString("x", CultureInfo.InvariantCulture));
-                            if (_project.ProjectType == EnumProjectType.Asp)
+                            if (_project.ProjectType == EnumProjectType.WebPage)
                             {
                                 if (svs.Count > 0)
                                 {
@@ -1287,7 +1287,7 @@ namespace EvriTor
                                 cmie_.Parameters.Add(new CodePrimitiveExpression(string.Format(CultureInfo.InvariantCulture, "{0}();", idClientMethod)));
                                 cm_.Statements.Add(new CodeExpressionStatement(cmie_));
                             }
-                            else if (_project.ProjectType == EnumProjectType.Php)
+                            else if (_project.ProjectType == EnumProjectType.WebPhp)
                             {
                                 StringCollection phpUploads = new StringCollection();
                                 if (svs.Count > 0)
@@ -1484,7 +1484,7 @@ namespace EvriTor
                         // All sections are merged into one public method named idMethod, in
                         // ascending key order. For example, keys -2, -1, 3, 15 give the upload,
                         // main, task and callback statements in that order.
-                        if (_project.ProjectType == EnumProjectType.Asp)
+                        if (_project.ProjectType == EnumProjectType.WebPage)
                         {
                             CodeMemberMethod cmUser = new CodeMemberMethod();
                             cmUser.Attributes = MemberAttributes.Public;

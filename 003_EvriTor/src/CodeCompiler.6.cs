@@ -61,7 +61,7 @@ namespace EvriTor
                 SortedDictionary<int, StringCollection> codes = new SortedDictionary<int, StringCollection>();
                 Dictionary<string, StringCollection> styleCodes = new Dictionary<string, StringCollection>();
                 JsMethodCompiler jsCompiler = new JsMethodCompiler(m, _rootClassId, Debug, styleCodes, true);
-                // Code is generated only for WebCe projects; for other project types the function
+                // Code is generated only for WebPhp projects; for other project types the function
                 // is still written but with an empty body.
                 foreach (TaskID tid in ea.TaskIDList)
                 {
@@ -72,7 +72,7 @@ namespace EvriTor
                         // Handler methods are exported as their own PHP methods into
                         // serverCode.Methods, and only a call to them goes into this function's
                         // body.
-                        if(mws != null && _project.ProjectType == EnumProjectType.WebCe)
+                        if(mws != null && _project.ProjectType == EnumProjectType.WebPhp)
                         {
                             StringCollection mcodes;
                             if (!codes.TryGetValue(tid.TaskOrder, out mcodes))
@@ -107,7 +107,7 @@ namespace EvriTor
                         IAction act = GetPublicAction(tid);
                         if (act != null)
                         {
-                            if (_project.ProjectType == EnumProjectType.WebCe)
+                            if (_project.ProjectType == EnumProjectType.WebPhp)
                             {
                                 StringCollection mcodes;
                                 if (!codes.TryGetValue(tid.TaskOrder, out mcodes))

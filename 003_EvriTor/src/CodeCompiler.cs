@@ -11,41 +11,41 @@ using System.Web;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Drawing.Design;
-using Lorvaza.WebBuilder;
+using Limnor.WebBuilder;
 using VPL;
 using XmlSerializer;
-using LorvazaDesigner.Property;
-using LorvazaDesigner;
+using LimnorDesigner.Property;
+using LimnorDesigner;
 using XmlUtility;
 using System.Web.Services;
 using IxlaNo;
-using LorvazaDesigner.WebMethod;
-using LorvazaDesigner.MethodBuilder;
+using LimnorDesigner.WebMethod;
+using LimnorDesigner.MethodBuilder;
 using ProgElements;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
 using System.Data;
-using LorvazaDesigner.Action;
-using LorvazaDesigner.MenuUtil;
+using LimnorDesigner.Action;
+using LimnorDesigner.MenuUtil;
 using VPL.UndoRedo;
 using System.Security.Cryptography;
-using Lorvaza.WebServerBuilder;
-using LorvazaDesigner.Event;
+using Limnor.WebServerBuilder;
+using LimnorDesigner.Event;
 using IxlaNo.UISupport;
-using LorvazaDesigner.Interface;
+using LimnorDesigner.Interface;
 using System.Web.Services.Description;
-using Lorvaza.Kiosk;
+using Limnor.Kiosk;
 using WindowsUtility;
-using LorvazaDesigner.MenuItemExecuters;
-using Lorvaza.Drawing2D;
+using LimnorDesigner.MenuItemExecuters;
+using Limnor.Drawing2D;
 using WindowsManager;
 using CodeDomHelper;
 using HtmlAgilityPack;
-using LorvazaDesigner.WebPanel;
+using LimnorDesigner.WebPanel;
 
 namespace EvriTor
 {
-    partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILorvazaCodeCompiler, IWebServerCompiler
+    partial class CodeCompiler : BasicDesignerLoader, IObjectFactory, ILimnorCodeCompiler, IWebServerCompiler
     {
         private void setWebServerCompilerPhp()
         {
@@ -386,7 +386,7 @@ namespace EvriTor
                             {
                                 // Construction of ClassInstancePointer is skipped for Build. Such
                                 // statements are neither rewritten nor scheduled for removal.
-                                if (string.CompareOrdinal(c.CreateType.BaseType, "LorvazaDesigner.ClassInstancePointer") == 0)
+                                if (string.CompareOrdinal(c.CreateType.BaseType, "LimnorDesigner.ClassInstancePointer") == 0)
                                 {
                                     //for Build
                                     continue;
@@ -494,8 +494,8 @@ namespace EvriTor
                             foreach (var kv in owners)
                             {
                                 ICustomEventMethodType m = kv.Value as ICustomEventMethodType;
-                                //for LorvazaApp, it is cctor in the main module during runtime
-                                if (m.ValueType.IsSubclassOf(typeof(LorvazaDesigner.LorvazaApp)))
+                                //for LimnorApp, it is cctor in the main module during runtime
+                                if (m.ValueType.IsSubclassOf(typeof(LimnorDesigner.LimnorApp)))
                                 {
                                     continue;
                                 }
@@ -567,7 +567,7 @@ namespace EvriTor
         }
         private void adjustWebObjects()
         {
-            if (_project.ProjectType == EnumProjectType.WebControl)
+            if (_project.ProjectType == EnumProjectType.WebPage)
             {
                 _serverPageCode = new ServerDotNetCodeHolder();
                 if (IsWebApp)
@@ -576,7 +576,7 @@ namespace EvriTor
                     List<CodeTypeMember> ptr = new List<CodeTypeMember>();
                     foreach (CodeTypeMember m in td.Members)
                     {
-                        CodeTypeConstructor cc = m as CodeTypeConstructor;
+                        CodeConstructor cc = m as CodeConstructor;
                         // In web apps only parameterised constructors are removed, and the
                         // parameterless one stays. Initialization is then made static and emptied,
                         // so no designer-generated assignments run.

@@ -2,8 +2,14 @@
 // its callers here: only the members that the parts call. A connection file (.dbc) is an XML
 // element <Connection ConnectionString="..."/>; the database dialogs are plain forms.
 using System;
+using System.CodeDom;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.ComponentModel.Design.Serialization;
 using System.Data.Common;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using WindowsUtility;
@@ -133,6 +139,121 @@ namespace VPL
         {
             get { return Text.EndsWith("(project)", StringComparison.Ordinal); }
             set { Text = value ? "Database connections (project)" : "Database connections"; }
+        }
+    }
+}
+
+namespace VPL
+{
+    public enum EnumRunContext { Server, Web }
+
+    /// <summary>The program's object factory (a designer loader that creates the design's objects).</summary>
+    public interface IObjectFactory
+    {
+    }
+
+    /// <summary>Something the design refers to, with the object it stands for at design time.</summary>
+    public interface IVplObjectPointer
+    {
+        object ObjectInstance { get; }
+    }
+
+    /// <summary>Something that can be compared with a design reference.</summary>
+    public interface IObjectIdentity
+    {
+    }
+
+    /// <summary>A method or method-like action whose code is being generated.</summary>
+    public interface IMethodCompile
+    {
+        string MethodName { get; }
+    }
+
+    /// <summary>A value that a web event passes between the browser and the server.</summary>
+    public interface ISourceValuePointer
+    {
+        bool IsSameProperty(ISourceValuePointer v);
+        bool IsWebServerValue();
+        bool IsWebClientValue();
+        /// <summary>The name under which the value travels between browser and server.</summary>
+        string DataPassingCodeName { get; }
+        void SetTaskId(uint taskId);
+        /// <summary>JavaScript that reads the value; setup lines go into code.</summary>
+        string CreateJavaScript(StringCollection code);
+        /// <summary>PHP that reads the value; setup lines go into code.</summary>
+        string CreatePhpScript(StringCollection code);
+        CodeExpression GetReferenceCode(IMethodCompile method, CodeStatementCollection statements, bool forValue);
+    }
+
+    /// <summary>Source values, each once.</summary>
+    public class PropertyPointerList : List<ISourceValuePointer>
+    {
+        public void AddPointer(ISourceValuePointer v)
+        {
+            foreach (ISourceValuePointer x in this)
+            {
+                if (x.IsSameProperty(v))
+                    return;
+            }
+            Add(v);
+        }
+        public void AddPointerList(IList<ISourceValuePointer> list)
+        {
+            foreach (ISourceValuePointer v in list)
+                AddPointer(v);
+        }
+    }
+
+    public static class VPLUtil
+    {
+        private static readonly Dictionary<Type, object> _staticOwners = new Dictionary<Type, object>();
+        public static bool CompilerContext_JS;
+        public static bool CompilerContext_PHP;
+        public static EnumRunContext CurrentRunContext;
+        /// <summary>The types whose static members the design sets, each with the object that describes them.</summary>
+        public static Dictionary<Type, object> StaticOwners { get { return _staticOwners; } }
+        public static int StaticOwnerCount { get { return _staticOwners.Count; } }
+        /// <summary>The run-time type of a design-time type (the type itself here).</summary>
+        public static Type GetObjectType(Type t)
+        {
+            return t;
+        }
+        /// <summary>Null, or the default of a value type.</summary>
+        public static bool IsDefaultValue(object v)
+        {
+            return v == null || (v.GetType().IsValueType && v.Equals(Activator.CreateInstance(v.GetType())));
+        }
+    }
+
+    /// <summary>Code that creates a given value.</summary>
+    public static class ObjectCreationCodeGen
+    {
+        public static CodeExpression ObjectCreationCode(object v)
+        {
+            if (v == null || v is string || v.GetType().IsPrimitive || v is decimal)
+                return new CodePrimitiveExpression(v);
+            Type t = v.GetType();
+            if (t.IsEnum)
+                return new CodeFieldReferenceExpression(new CodeTypeReferenceExpression(t), v.ToString());
+            if (v is Type)
+                return new CodeTypeOfExpression((Type)v);
+            if (t.IsArray)
+            {
+                CodeArrayCreateExpression a = new CodeArrayCreateExpression(t.GetElementType());
+                foreach (object x in (Array)v)
+                    a.Initializers.Add(ObjectCreationCode(x));
+                return a;
+            }
+            // as the designer's serializer does: the type converter tells how to construct it
+            InstanceDescriptor d = (InstanceDescriptor)TypeDescriptor.GetConverter(v).ConvertTo(v, typeof(InstanceDescriptor));
+            List<CodeExpression> args = new List<CodeExpression>();
+            foreach (object x in d.Arguments)
+                args.Add(ObjectCreationCode(x));
+            if (d.MemberInfo is ConstructorInfo)
+                return new CodeObjectCreateExpression(t, args.ToArray());
+            if (d.MemberInfo is MethodInfo)
+                return new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(d.MemberInfo.DeclaringType), d.MemberInfo.Name, args.ToArray());
+            return new CodePropertyReferenceExpression(new CodeTypeReferenceExpression(d.MemberInfo.DeclaringType), d.MemberInfo.Name);
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 
 namespace VSPrj
 {
@@ -18,7 +19,22 @@ namespace VSPrj
             _file = projectFile;
         }
         public string ProjectFile { get { return _file; } }
+        private readonly Dictionary<Type, object> _data = new Dictionary<Type, object>();
         public static LimnorProject ActiveProject { get; set; }
+        public EnumProjectType ProjectType { get; set; }
+        /// <summary>The project's resources and their languages.</summary>
+        public XmlNode ResourcesXmlNode { get; set; }
+        /// <summary>The project's one object of the type, made on first use.</summary>
+        public T GetProjectSingleData<T>() where T : new()
+        {
+            object v;
+            if (!_data.TryGetValue(typeof(T), out v))
+            {
+                v = new T();
+                _data.Add(typeof(T), v);
+            }
+            return (T)v;
+        }
         public string ProjectName { get { return Path.GetFileNameWithoutExtension(_file); } }
         /// <summary>A GUID that stays the same for the same project file.</summary>
         public Guid ProjectGuid
@@ -43,6 +59,8 @@ namespace VSPrj
 
 namespace VSPrj
 {
+    public enum EnumProjectType { WinForm, WebPage, WebPhp }
+
     public static class LimnorSolution
     {
         public static LimnorProject GetProjectByComponentFile(string componentFile)

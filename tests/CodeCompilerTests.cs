@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using CompilerDemo;
+using EvriTor.Compiler;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Each test compiles a design of the example through the start and reads what it generates.</summary>
+    public class CodeCompilerTests
+    {
+        static ClassCompiler Compile(ClassCompiler c)
+        {
+            c.OutputFolder = Path.Combine(Path.GetTempPath(), "cc" + Guid.NewGuid().ToString("N"));
+            c.Compile();
+            Assert.Empty(c.Errors);
+            return c;
+        }
+
+        /// <summary>The generated C#, with its line ends as "\n".</summary>
+        static string CSharp(ClassCompiler c)
+        {
+            return Compile(c).CSharp.Replace("\r\n", "\n");
+        }
+
+        static string Member(string code, string start)
+        {
+            int i = code.IndexOf(start, StringComparison.Ordinal);
+            Assert.True(i >= 0, start + " not in:\n" + code);
+            return code.Substring(i, code.IndexOf("\n        }", i, StringComparison.Ordinal) - i);
+        }
+
+        [Fact]
+        public void CSharpClassIsReworked()
+        {
+            string cs = CSharp(Designs.WinForm());
+            // the VPL.Class field goes; the local that fed it becomes a field
+            Assert.DoesNotContain("helper", cs);
+            Assert.Contains("private System.Text.StringBuilder sb1;", cs);
+            // the X-Type field and creation take the type it stands for, then its property values
+            Assert.Contains("private static System.Collections.Generic.List<string> names;", cs);
+            Assert.Contains("this.names = new System.Collections.Generic.List<string>();\n            names.Capacity = 20;", cs);
+            Assert.DoesNotContain("names.Name", cs);
+            Assert.DoesNotContain("clock1.Now", cs);
+            Assert.Contains("this.button1.Tag = new System.IntPtr(5);", cs);
+            Assert.Contains("this.clock1.GetEventHolder(\"Alarm\").Event += new System.EventHandler(this.clock1_Alarm);", cs);
+            Assert.Contains("static Form1()\n        {\n            CompilerDemo.AppSettings.Title = \"Demo\";", cs);
+            Assert.Contains("Application.Run(new Form1());\n            this.button1.Text = Resources.SaveText;", Member(cs, "public static void Main()"));
+        }
+
+        [Fact]
+        public void WebServiceDropsResourceLookups()
+        {
+            string init = Member(CSharp(Designs.WebService()), "private void InitializeComponent()");
+            Assert.DoesNotContain("resources", init);
+            Assert.Contains("this.picture1 = new System.Windows.Forms.PictureBox();", init);
+            Assert.Contains("this.picture1.Width = 64;", init);
+        }
+
+        [Fact]
+        public void RemotingServiceGetsItsContract()
+        {
+            string cs = CSharp(Designs.Remoting());
+            Assert.Contains("public class Calculator : Limnor.Remoting.Host.RemotingHost, ICalculator", cs);
+            Assert.Contains("return typeof(ICalculator);", cs);
+            string contract = cs.Substring(cs.IndexOf("[System.ServiceModel.ServiceContractAttribute()]\n    public interface ICalculator", StringComparison.Ordinal));
+            Assert.Contains("[System.ServiceModel.OperationContractAttribute()]\n        int Add(int a, int b);", contract);
+            Assert.DoesNotContain("Log", contract);
+        }
+
+        [Fact]
+        public void AspxPageKeepsServerComponentsAndGetsServerMethods()
+        {
+            string cs = CSharp(Designs.WebPage(false));
+            Assert.Contains("public class WebPage1 : Limnor.WebServerBuilder.JsonWebServerProcessor", cs);
+            Assert.DoesNotContain("txtName;", cs);
+            string init = Member(cs, "private void InitializeComponent()");
+            Assert.Contains("this.orders.TableName = \"orders\";\n            Limnor.WebServerBuilder.WebAppAspx.SetCurrentPage(this);", init);
+            Assert.DoesNotContain("Controls", init);
+            Assert.Contains("if (orders.IsQueryOK)\n            {\n                this.SetData(orders.DataStorage);", Member(cs, "protected override void OnRequestFinish()"));
+            Assert.Contains("this.UpdateData(lines, value);", Member(cs, "protected override void OnRequestPutData(object value)"));
+            // the server method reads the uploaded where clause through its type's converter
+            Match m = Regex.Match(cs, @"TypeConverter (c\w+) = System.ComponentModel.TypeDescriptor.GetConverter\(typeof\(string\)\);\s+this.orders.Where = \1.ConvertFrom\(clientRequest.GetStringValue\(""orders_Where""\)\);\s+this.orders.QueryWithWhereDynamic\(clientRequest.GetStringValue\(""txtName_value""\)\);\s+this.AddDownloadValue\(""orders_Where"", this.orders.Where\);\s+this.AddClientScript\(""onclick_\w+\(\);""\);");
+            Assert.True(m.Success, cs);
+        }
+
+        [Fact]
+        public void PhpServerCodeFetchesDetailsAndHandlesServerEvents()
+        {
+            ClassCompiler c = Compile(Designs.WebPage(true));
+            Match fetch = Regex.Match(c.Php, @"function (fetchDetail\w+)\(\$value\)\r\n\{\r\n\t\$this->lines->QueryWithWhereDynamic\('OrderId=@OrderId',\$this->orders->Fields->OrderId\);\r\n\t\$this->AddDownloadValue\('masterfield_lines_OrderId',\$this->orders->Fields->OrderId\);\r\n\}");
+            Assert.True(fetch.Success, c.Php);
+            Assert.Contains("if($method == '" + fetch.Groups[1].Value + "') $this->" + fetch.Groups[1].Value + "($value);", c.Php);
+            Match handler = Regex.Match(c.Php, @"function (s\w+)\(\$sender,\$e\)\r\n\{\r\n\t\$this->lines->QueryWithWhereDynamic\('1=1'\);");
+            Assert.True(handler.Success, c.Php);
+            Assert.Matches(@"function (s\w+)\(\)\r\n\{\r\n\$this->orders->Where=\$this->jsonFromClient->values->orders_Where;\r\n\t\$this->orders->QueryWithWhereDynamic\(\$this->jsonFromClient->values->txtName_value\);", c.Php);
+            Assert.DoesNotContain("if($method == '" + handler.Groups[1].Value + "')", c.Php);
+        }
+
+        [Fact]
+        public void BrowserHandlerRunsClientStepsCallsTheServerAndShowsTheResult()
+        {
+            ClassCompiler c = Compile(Designs.WebPage(false));
+            string js = c.JavaScript;
+            Match server = Regex.Match(c.CSharp, @"public virtual void (s\w+)\(\)");
+            Match client = Regex.Match(c.CSharp, @"AddClientScript\(""(onclick_\w+)\(\);""\)");
+            Assert.Contains("function " + client.Groups[1].Value + "() {\r\n\t\t\tdocument.getElementById('lblResult').setText(JsonDataBinding.values.orders_Where);\r\n}", js);
+            Assert.StartsWith("window.onload=function() {\r\n\tvar btnSearch=document.getElementById('btnSearch');\r\n\tbtnSearch.onclick=function(event) {", js.Substring(js.IndexOf("window.onload", StringComparison.Ordinal)));
+            Match call = Regex.Match(js, @"JsonDataBinding.values.orders_Where=document.getElementById\('txtName'\).getText\(\);\r\n\t\tvar (u\w+)=new Object\(\);\r\n\t\t\1.orders_Where = JsonDataBinding.values.orders_Where;\r\n\t\t\1.txtName_value = document.getElementById\('txtName'\).value;\r\n\t\tJsonDataBinding.executeServerMethod\('(s\w+)',\1\);");
+            Assert.True(call.Success, js);
+            Assert.Equal(server.Groups[1].Value, call.Groups[2].Value);
+        }
+
+        [Fact]
+        public void WebApplicationClassLosesParameterisedConstructorsAndItsInitialisation()
+        {
+            ClassCompiler c = Designs.WebPage(false);
+            c.IsEntryPoint = true;
+            string cs = CSharp(c);
+            Assert.DoesNotContain("IContainer container", cs);
+            Assert.Contains("WebPage1()\n", cs);
+            Assert.Contains("private static void InitializeComponent()\n        {\n            Limnor.WebServerBuilder.WebAppAspx.SetCurrentPage(this);", cs);
+        }
+
+        [Fact]
+        public void PageResourcesAreWrittenPerLanguageWithQuotesEscaped()
+        {
+            ClassCompiler c = Compile(Designs.WebPage(true));
+            Assert.Equal("var pageResources=[\r\n'Search \\'orders\\''];\r\n", File.ReadAllText(Path.Combine(c.OutputFolder, "WebPage1.res.js")));
+            Assert.Equal("var pageResources=[\r\n'Chercher'];\r\n", File.ReadAllText(Path.Combine(c.OutputFolder, "fr", "WebPage1.res.js")));
+        }
+    }
+}
