@@ -251,6 +251,8 @@ namespace CompilerDemo
                     return 2;
             }
             c.OutputFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CompilerDemo");
+            if (System.IO.Directory.Exists(c.OutputFolder))
+                System.IO.Directory.Delete(c.OutputFolder, true);
             c.Compile();
             Console.WriteLine("// ---- C#");
             Console.WriteLine(c.CSharp);
