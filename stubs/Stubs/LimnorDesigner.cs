@@ -1018,10 +1018,10 @@ namespace LimnorDesigner
             Info = info;
         }
         public IObjectPointer Owner { get; private set; }
-        public object Info { get; private set; }
-        public string Name { get { return ((EventInfo)Info).Name; } }
-        public DataTypePointer EventHandlerType { get { return new DataTypePointer(((EventInfo)Info).EventHandlerType); } }
-        public ParameterInfo[] Parameters { get { return ((EventInfo)Info).EventHandlerType.GetMethod("Invoke").GetParameters(); } }
+        public EventInfo Info { get; private set; }
+        public string Name { get { return Info.Name; } }
+        public DataTypePointer EventHandlerType { get { return new DataTypePointer(Info.EventHandlerType); } }
+        public ParameterInfo[] Parameters { get { return Info.EventHandlerType.GetMethod("Invoke").GetParameters(); } }
         public List<NamedDataType> GetEventParameters()
         {
             List<NamedDataType> l = new List<NamedDataType>();
