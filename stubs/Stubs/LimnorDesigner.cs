@@ -525,11 +525,16 @@ namespace LimnorDesigner
         internal ISourceValuePointer Pointer { get { return Value as ISourceValuePointer; } }
         internal string JavaScript(StringCollection code)
         {
-            return Pointer != null ? Pointer.CreateJavaScript(code) : Value is string ? "'" + ((string)Value).Replace("\\", "\\\\").Replace("'", "\\'") + "'" : Value == null ? "null" : Convert.ToString(Value, CultureInfo.InvariantCulture);
+            return Pointer != null ? Pointer.CreateJavaScript(code) : Literal;
         }
         internal string Php(StringCollection code)
         {
-            return Pointer != null ? Pointer.CreatePhpScript(code) : Value is string ? "'" + ((string)Value).Replace("\\", "\\\\").Replace("'", "\\'") + "'" : Value == null ? "null" : Convert.ToString(Value, CultureInfo.InvariantCulture);
+            return Pointer != null ? Pointer.CreatePhpScript(code) : Literal;
+        }
+        /// <summary>The constant as JavaScript and PHP write it: strings in single quotes.</summary>
+        private string Literal
+        {
+            get { return Value is string ? "'" + ((string)Value).Replace("\\", "\\\\").Replace("'", "\\'") + "'" : Value == null ? "null" : Convert.ToString(Value, CultureInfo.InvariantCulture); }
         }
         internal CodeExpression Code(IMethodCompile method, CodeStatementCollection statements)
         {
@@ -1031,10 +1036,7 @@ namespace LimnorDesigner
         }
         public List<ParameterClass> GetParameters(MethodClass method)
         {
-            List<ParameterClass> l = new List<ParameterClass>();
-            foreach (ParameterInfo p in Parameters)
-                l.Add(new ParameterClass(p.ParameterType, p.Name, method));
-            return l;
+            return new EventClass(Name, GetEventParameters().ToArray()).GetParameters(method);
         }
     }
 
