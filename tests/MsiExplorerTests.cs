@@ -144,6 +144,19 @@ namespace Tests
         }
 
         [Fact]
+        public void JobsLeaveNoTemporaryFiles()
+        {
+            string dir = CopyOfExample(), msi = Path.Combine(dir, "template.msi");
+            string[] before = Directory.GetFileSystemEntries(dir);
+            int temps = Directory.GetDirectories(Path.GetTempPath(), "EvveBex*").Length;
+            Run("mono", "EvveBex.exe \"" + msi + "\" tables");
+            Assert.Equal(before, Directory.GetFileSystemEntries(dir));
+            Run("mono", "EvveBex.exe \"" + msi + "\" compile \"" + Path.Combine(dir, "Example.xml") + "\" x86");
+            Assert.True(File.Exists(Path.Combine(dir, "bin", "Example.msi")));
+            Assert.Equal(temps, Directory.GetDirectories(Path.GetTempPath(), "EvveBex*").Length);
+        }
+
+        [Fact]
         public void CompileStopsOnAMissingBannerFile()
         {
             string dir;

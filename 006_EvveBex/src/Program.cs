@@ -13,7 +13,8 @@ namespace EvveBex
     ///   EvveBex package.msi stream|binary name outfile
     ///   EvveBex package.msi compile project.xml x86|x64 [mode]
     /// Compile works on a copy of the package in a new temporary folder, so the package itself is
-    /// left as it was; the result goes to bin[/mode]/&lt;project&gt;.msi beside the project.
+    /// left as it was; the result goes to bin[/mode]/&lt;project&gt;.msi beside the project, and
+    /// the folder is removed when the job ends.
     /// </summary>
     static class Program
     {
@@ -24,10 +25,10 @@ namespace EvveBex
                 Console.Error.WriteLine("usage: EvveBex package.msi tables|summary|query|stream|binary|compile ...");
                 return 2;
             }
+            string temp = null;
             try
             {
                 string msi = args[0];
-                string temp = null;
                 if (args[1] == "compile")
                 {
                     temp = Path.Combine(Path.GetTempPath(), "EvveBex" + Guid.NewGuid().ToString("N"));
@@ -74,6 +75,11 @@ namespace EvveBex
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;
+            }
+            finally
+            {
+                if (temp != null && Directory.Exists(temp))
+                    Directory.Delete(temp, true);
             }
         }
 

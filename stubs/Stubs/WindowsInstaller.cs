@@ -21,7 +21,9 @@ namespace WindowsInstaller
         public Database OpenDatabase(string path, MsiDbPersistMode mode)
         {
             uint flags = mode == MsiDbPersistMode.ReadOnly ? 1u : 4u;
-            return new Database(Native.Check(Native.libmsi_database_new(path, flags, mode == MsiDbPersistMode.ReadOnly ? null : path, out IntPtr e), e));
+            // With no output path, libmsi writes a transaction to path.tmp and moves it over the
+            // package on commit; when the last handle goes without a commit, it deletes it.
+            return new Database(Native.Check(Native.libmsi_database_new(path, flags, null, out IntPtr e), e));
         }
         public Record CreateRecord(int count)
         {
@@ -33,6 +35,7 @@ namespace WindowsInstaller
     {
         internal readonly IntPtr Handle;
         internal Database(IntPtr h) { Handle = h; }
+        ~Database() { Native.g_object_unref(Handle); }
         public View OpenView(string sql)
         {
             return new View(this, sql);
@@ -62,6 +65,7 @@ namespace WindowsInstaller
             _sql = sql;
             _query = Native.Check(Native.libmsi_query_new(db.Handle, sql, out IntPtr e), e);
         }
+        ~View() { if (_query != IntPtr.Zero) Native.g_object_unref(_query); }
         public void Execute(Record Params = null)
         {
             IntPtr p = Params == null ? IntPtr.Zero : Params.ToNative();
@@ -261,6 +265,7 @@ namespace WindowsInstaller
     {
         private readonly IntPtr _si;
         internal SummaryInfo(IntPtr si) { _si = si; }
+        ~SummaryInfo() { Native.g_object_unref(_si); }
         /// <summary>The number of properties that are set.</summary>
         public int PropertyCount
         {
