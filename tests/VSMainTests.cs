@@ -30,15 +30,28 @@ namespace Tests
             };
             if (tutorials != null)
                 si.EnvironmentVariables["TUTORIAL_FOLDER"] = tutorials;
+            // marks this run's processes: the host and the tutorial viewers it starts
+            string run = Guid.NewGuid().ToString("N");
+            si.EnvironmentVariables["VSMAINTESTS_RUN"] = run;
             StringBuilder o = new StringBuilder();
             Process p = new Process { StartInfo = si };
             p.OutputDataReceived += (s, e) => { lock (o) o.AppendLine(e.Data); };
             p.Start();
             p.BeginOutputReadLine();
-            // a tutorial viewer that the host started keeps the output open: it is ended once
-            // the host is done
-            p.WaitForExit(120000);
-            Process.Start("pkill", "-f TutorialViewer.exe").WaitForExit();
+            // a tutorial viewer that the host started keeps the output open: the viewers of this
+            // run are ended by their ids once the host is done
+            if (!p.WaitForExit(120000))
+                p.Kill();
+            foreach (Process v in Process.GetProcesses())
+            {
+                try
+                {
+                    if (File.ReadAllText("/proc/" + v.Id + "/environ").Contains("VSMAINTESTS_RUN=" + run))
+                        v.Kill();
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
             p.WaitForExit();
             lock (o) return o.ToString();
         }
@@ -184,16 +197,23 @@ namespace Tests
             string dir = Path.Combine(Path.GetTempPath(), "tutorials" + Guid.NewGuid().ToString("N"));
             Assert.Contains("| To reduce download size, the Tutorials have been moved", Host(dir, "2073"));
             Directory.CreateDirectory(dir);
-            string o = Host(dir, "2090");
+            string o = Host(dir, "2090", "2072");
             Assert.Contains("TutorialViewer: Use Static Members | " + dir, o);
-            Assert.Contains("window: Tutorials | link Create Windows Application | link Create and Use Actions", o);
-            Assert.Contains("| link Use Static Members", o);
+            Assert.Contains("TutorialViewer: Create Windows Application | " + dir, o);
+            // the closed Tutorials window is shown again, with its links
+            string[] shown = o.Split(new[] { "window: Tutorials | link Create Windows Application | link Create and Use Actions" }, StringSplitOptions.None);
+            Assert.Equal(3, shown.Length);
+            Assert.Contains("| link Use Static Members", shown[2]);
         }
 
         [Fact]
         public void EditorFactoryOpensALimnorFileInTheDesignerView()
         {
-            string o = Host(null, "open", Limnor());
+            string bad = Path.Combine(Path.GetDirectoryName(Limnor()), "Bad.limnor");
+            File.WriteAllText(bad, "not XML");
+            string o = Host(null, "open", bad, "18", "open", Limnor());
+            Assert.Contains("could not open " + bad, o);
+            Assert.Contains("command 18: visible=True enabled=True", o);
             Assert.Contains("document: Form1.limnor [Design] (Design view)", o);
         }
 

@@ -3,7 +3,8 @@
 // stand-in services (activity log, proffer, register-editors, and a UI shell whose tool-window
 // frames show their pane in a form), then works through its command line in order:
 //   about        opens a window titled "About Limnor Studio", for the package's About timer
-//   open FILE    opens FILE through the editor factory registered for its extension
+//   open FILE    opens FILE through the editor factory registered for its extension, or says
+//                that it could not
 //   NUMBER       prints that command's state (visible, enabled, text) and runs it
 //   --close      from here on, closes each window it reports (answering OK), for unattended runs
 // Every window that opens is reported on standard output with its title and contents.
@@ -57,8 +58,8 @@ namespace VSHost
                     Run(mcs, int.Parse(args[i]));
                 Pump(600);
             }
-            // the host ends when its last window closes
-            while (Application.OpenForms.Count > 0)
+            // the host ends when its last window closes (a closed tool window is only hidden)
+            while (new List<Form>(GetForms()).Exists(f => f.Visible))
                 Pump(300);
             return 0;
         }
@@ -121,8 +122,13 @@ namespace VSHost
                     string caption;
                     Guid cmdUI;
                     int flags;
-                    ErrorHandler.ThrowOnFailure(f.CreateEditorInstance(VSConstants.CEF_OPENFILE, System.IO.Path.GetFullPath(file), physical, null, 0, IntPtr.Zero,
-                        out view, out data, out caption, out cmdUI, out flags));
+                    int hr = f.CreateEditorInstance(VSConstants.CEF_OPENFILE, System.IO.Path.GetFullPath(file), physical, null, 0, IntPtr.Zero,
+                        out view, out data, out caption, out cmdUI, out flags);
+                    if (ErrorHandler.Failed(hr))
+                    {
+                        Console.WriteLine("could not open {0} (0x{1:X8})", file, hr);
+                        return;
+                    }
                     Form doc = new Form { Text = System.IO.Path.GetFileName(file) + caption, Width = 600, Height = 450 };
                     Control c = (Control)Marshal.GetObjectForIUnknown(view);
                     c.Dock = DockStyle.Fill;
@@ -138,11 +144,16 @@ namespace VSHost
             Console.WriteLine("no editor for {0}", file);
         }
 
-        /// <summary>Prints each window not seen before: its title and what it shows.</summary>
+        /// <summary>Prints each window not seen before, or shown again after it was hidden: its title and what it shows.</summary>
         static void Report()
         {
             foreach (Form f in new List<Form>(GetForms()))
             {
+                if (!f.Visible)
+                {
+                    Reported.Remove(f);
+                    continue;
+                }
                 if (!Reported.Add(f))
                     continue;
                 StringBuilder sb = new StringBuilder("window: " + f.Text);
@@ -247,7 +258,8 @@ namespace VSHost
                 Control c = (Control)((WindowPane)_pane).Window;
                 c.Dock = DockStyle.Fill;
                 _form.Controls.Add(c);
-                _form.FormClosed += delegate { _form = null; };
+                // the IDE only hides a closed tool window; its pane stays for the next Show
+                _form.FormClosing += (s, e) => { e.Cancel = true; _form.Hide(); };
             }
             _form.Text = (string)_props[(int)__VSFPROPID.VSFPROPID_Caption];
             _form.Show();
