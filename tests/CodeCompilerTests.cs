@@ -1,12 +1,26 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Text.RegularExpressions;
 using CompilerDemo;
 using EvriTor.Compiler;
+using Limnor.WebBuilder;
+using LimnorDesigner;
+using LimnorDesigner.Event;
+using VSPrj;
 using Xunit;
 
 namespace Tests
 {
+    public class HtmlSpan : Component, IWebClientControl { public string text { get; set; } }
+    public class HtmlForm : Component, IWebClientControl, IFormSubmitter
+    {
+        public string FormName { get { return "form1"; } }
+        public bool IsSubmissionMethod(string methodName) { return methodName == "submit"; }
+        public bool RequireSubmissionMethod(string methodName) { return false; }
+        public void submit() { }
+    }
+
     /// <summary>Each test compiles a design of the example through the start and reads what it generates.</summary>
     public class CodeCompilerTests
     {
@@ -81,7 +95,7 @@ namespace Tests
             Assert.Contains("if (orders.IsQueryOK)\n            {\n                this.SetData(orders.DataStorage);", Member(cs, "protected override void OnRequestFinish()"));
             Assert.Contains("this.UpdateData(lines, value);", Member(cs, "protected override void OnRequestPutData(object value)"));
             // the server method reads the uploaded where clause through its type's converter
-            Match m = Regex.Match(cs, @"TypeConverter (c\w+) = System.ComponentModel.TypeDescriptor.GetConverter\(typeof\(string\)\);\s+this.orders.Where = \1.ConvertFrom\(clientRequest.GetStringValue\(""orders_Where""\)\);\s+this.orders.QueryWithWhereDynamic\(clientRequest.GetStringValue\(""txtName_value""\)\);\s+this.AddDownloadValue\(""orders_Where"", this.orders.Where\);\s+this.AddClientScript\(""onclick_\w+\(\);""\);");
+            Match m = Regex.Match(cs, @"TypeConverter (c\w+) = System.ComponentModel.TypeDescriptor.GetConverter\(typeof\(string\)\);\s+this.orders.Where = \(\(string\)\(\1.ConvertFrom\(clientRequest.GetStringValue\(""orders_Where""\)\)\)\);\s+this.orders.QueryWithWhereDynamic\(clientRequest.GetStringValue\(""txtName_value""\)\);\s+this.AddDownloadValue\(""orders_Where"", this.orders.Where\);\s+this.AddClientScript\(""onclick_\w+\(\);""\);");
             Assert.True(m.Success, cs);
         }
 
@@ -121,6 +135,70 @@ namespace Tests
             Assert.DoesNotContain("IContainer container", cs);
             Assert.Contains("WebPage1()\n", cs);
             Assert.Contains("private static void InitializeComponent()\n        {\n            Limnor.WebServerBuilder.WebAppAspx.SetCurrentPage(this);", cs);
+        }
+
+        /// <summary>A page with a span, a form and a data set; the step is what its button's click, or the data set's Arrived event, runs.</summary>
+        static ClassCompiler Page(bool php, Func<Designs.Design, HtmlSpan, HtmlForm, Orders, EventAction> step)
+        {
+            WebPage1 root = new WebPage1();
+            Designs.Design d = new Designs.Design("Page2", typeof(WebPage1), root, php ? EnumProjectType.WebPhp : EnumProjectType.WebPage);
+            d.Add(new HtmlButton(), "btnGo", 2);
+            d.Class.EventHandlers.Add(step(d, d.Add(new HtmlSpan(), "lblTotal", 3), d.Add(new HtmlForm(), "form1", 4), d.Add(new Orders { TableName = "products" }, "products", 5)));
+            return Compile(d.Compiler(root));
+        }
+
+        static EventAction Click(Designs.Design d, params uint[] actions)
+        {
+            EventAction click = new EventAction(new EventPointer(d.Ref(d.Container.Components["btnGo"]), typeof(HtmlButton).GetEvent("onclick")), 100);
+            foreach (uint a in actions)
+                click.TaskIDList.Add(new TaskID(a));
+            return click;
+        }
+
+        [Fact]
+        public void ServerResultForABrowserValueIsWhatGoesBack()
+        {
+            Func<Designs.Design, HtmlSpan, HtmlForm, Orders, EventAction> query = (d, span, form, products) =>
+            {
+                d.Call(10, products, "QueryWithWhereDynamic", "1=1").ReturnReceiver = d.Prop(span, "text");
+                return Click(d, 10);
+            };
+            string cs = Page(false, query).CSharp;
+            Assert.Contains("clientRequest.values[\"lblTotal_text\"] = this.products.QueryWithWhereDynamic(\"1=1\");", cs);
+            Assert.Contains("this.AddDownloadValue(\"lblTotal_text\", clientRequest.values[\"lblTotal_text\"]);", cs);
+            string php = Page(true, query).Php;
+            Assert.Contains("$this->jsonFromClient->values->lblTotal_text=$this->products->QueryWithWhereDynamic('1=1');", php);
+            Assert.Contains("$this->AddDownloadValue('lblTotal_text',$this->jsonFromClient->values->lblTotal_text);", php);
+        }
+
+        [Fact]
+        public void FormSubmissionWithNoConditionIsAlwaysSent()
+        {
+            string js = Page(true, (d, span, form, products) =>
+            {
+                d.Call(10, form, "submit");
+                d.Call(11, products, "QueryWithWhereDynamic", "1=1");
+                return Click(d, 10, 11);
+            }).JavaScript;
+            Assert.Matches(@"if\(\(true\)\) \{\r\n\t\tJsonDataBinding.executeServerMethod\('s\w+',u\w+,form1\);", js);
+        }
+
+        [Fact]
+        public void PhpServerHandlerMethodIsCalledWithItsArguments()
+        {
+            string php = Page(true, (d, span, form, products) =>
+            {
+                WebClientEventHandlerMethodServerActions log = new WebClientEventHandlerMethodServerActions(d.Class) { MethodName = "logArrival", MethodID = 12 };
+                log.Parameters.Add(new ParameterClass(typeof(string), "who", log));
+                ActionClass q = new ActionClass(d.Class) { ActionMethod = new MethodInfoPointer(typeof(Orders).GetMethod("QueryWithWhereDynamic")) { Owner = d.Ref(products) } };
+                q.ParameterValues[0].SetValue(log.Parameters[0]);
+                log.ActionList.Add(new AB_SingleAction(log) { ActionData = q });
+                EventAction arrived = new EventAction(new CustomEventPointer(d.Ref(products), new EventClass("Arrived", new NamedDataType(typeof(string), "who"))), 100);
+                arrived.TaskIDList.Add(new HandlerMethodID(log));
+                return arrived;
+            }).Php;
+            Assert.Contains("function logArrival($who)\r\n{\r\n\t$this->products->QueryWithWhereDynamic($who);", php);
+            Assert.Matches(@"function s\w+\(\$who\)\r\n\{\r\n\$this->logArrival\(\$who\);", php);
         }
 
         [Fact]

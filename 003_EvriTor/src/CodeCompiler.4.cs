@@ -111,9 +111,10 @@ namespace EvriTor
                                                     string varName = string.Format(CultureInfo.InvariantCulture, "c{0}", Guid.NewGuid().GetHashCode().ToString("x", CultureInfo.InvariantCulture));
                                                     // The receiver's declared type chooses the
                                                     // TypeConverter, so the uploaded string is converted
-                                                    // with ConvertFrom into that type before assignment.
+                                                    // with ConvertFrom and cast to that type before
+                                                    // assignment.
                                                     uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeOfExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
-                                                    uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2)));
+                                                    uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeCastExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2))));
                                                 }
                                                 else if (_project.ProjectType == EnumProjectType.WebPhp)
                                                 {
@@ -163,7 +164,7 @@ namespace EvriTor
                                 CodeExpression code2 = new CodeMethodInvokeExpression(new CodeVariableReferenceExpression("clientRequest"), "GetStringValue", new CodePrimitiveExpression(sp.DataPassingCodeName));
                                 string varName = string.Format(CultureInfo.InvariantCulture, "c{0}", Guid.NewGuid().GetHashCode().ToString("x", CultureInfo.InvariantCulture));
                                 uploadedValuesAspx.Statements.Add(new CodeVariableDeclarationStatement(typeof(TypeConverter), varName, new CodeMethodInvokeExpression(new CodeTypeReferenceExpression(typeof(TypeDescriptor)), "GetConverter", new CodeTypeOfExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType))));
-                                uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2)));
+                                uploadedValuesAspx.Statements.Add(new CodeAssignStatement(code1, new CodeCastExpression(((IPropertyPointer)a.ReturnReceiver).ObjectType, new CodeMethodInvokeExpression(new CodeVariableReferenceExpression(varName), "ConvertFrom", code2))));
                             }
                             else if (_project.ProjectType == EnumProjectType.WebPhp)
                             {

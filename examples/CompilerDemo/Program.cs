@@ -51,7 +51,7 @@ namespace CompilerDemo
             return new CodeAssignStatement(Field(field), new CodeObjectCreateExpression(t));
         }
 
-        class Design
+        public class Design
         {
             public CodeNamespace Ns = new CodeNamespace("Demo");
             public CodeTypeDeclaration Td;

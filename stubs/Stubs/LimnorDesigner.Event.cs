@@ -16,6 +16,6 @@ namespace LimnorDesigner.Event
         public WebClientEventHandlerMethodServerActions(ClassPointer owner) : base(owner)
         {
         }
-        protected override bool RunsAtServer { get { return true; } }
+        protected internal override bool RunsAtServer { get { return true; } }
     }
 }

@@ -421,20 +421,26 @@ namespace LimnorDesigner
                 return JavaScriptReference(pp.Owner) + "." + pp.MemberName;
             return p is MemberComponentId && p.ObjectInstance is IWebClientControl ? "document.getElementById('" + p.CodeName + "')" : p.CodeName;
         }
-        /// <summary>On the server a browser value is read from what the browser uploaded.</summary>
         public string CreatePhpScript(StringCollection code)
         {
-            return IsWebClientValue() ? "$this->jsonFromClient->values->" + DataPassingCodeName : GetPhpScriptReferenceCode(code);
+            return GetPhpScriptReferenceCode(code);
         }
+        /// <summary>On the server a browser value is kept among the values that the browser
+        /// uploaded: read from there, assigned there, and sent back from there.</summary>
         public string GetPhpScriptReferenceCode(StringCollection code)
         {
-            return Owner.GetPhpScriptReferenceCode(code) + "->" + MemberName;
+            return IsWebClientValue() ? "$this->jsonFromClient->values->" + DataPassingCodeName : Owner.GetPhpScriptReferenceCode(code) + "->" + MemberName;
         }
-        /// <summary>On the server a browser value is read from what the browser uploaded.</summary>
+        /// <summary>On the server a browser value is kept among the values that the browser
+        /// uploaded: read as its uploaded string, assigned and sent back through the values.</summary>
         public CodeExpression GetReferenceCode(IMethodCompile method, CodeStatementCollection statements, bool forValue)
         {
             if (IsWebClientValue())
-                return new CodeMethodInvokeExpression(new CodeVariableReferenceExpression("clientRequest"), "GetStringValue", new CodePrimitiveExpression(DataPassingCodeName));
+            {
+                CodeExpression request = new CodeVariableReferenceExpression("clientRequest");
+                CodeExpression name = new CodePrimitiveExpression(DataPassingCodeName);
+                return forValue ? (CodeExpression)new CodeMethodInvokeExpression(request, "GetStringValue", name) : new CodeIndexerExpression(new CodeFieldReferenceExpression(request, "values"), name);
+            }
             return new CodePropertyReferenceExpression(Owner.GetReferenceCode(method, statements, forValue), MemberName);
         }
     }
@@ -488,7 +494,8 @@ namespace LimnorDesigner
         }
         public Type ParameterType { get; private set; }
         public string Name { get; private set; }
-        public string CodeName { get { return Name; } }
+        /// <summary>In PHP code, the parameter's variable.</summary>
+        public string CodeName { get { return VPLUtil.CompilerContext_PHP ? "$" + Name : Name; } }
         public string DataPassingCodeName { get { return _method.MethodName + "_" + Name; } }
         public bool IsSameProperty(ISourceValuePointer v)
         {
@@ -499,7 +506,8 @@ namespace LimnorDesigner
         public bool IsWebClientValue() { return true; }
         public void SetTaskId(uint taskId) { }
         public string CreateJavaScript(StringCollection code) { return Name; }
-        public string CreatePhpScript(StringCollection code) { return "$this->jsonFromClient->values->" + DataPassingCodeName; }
+        /// <summary>In a method that runs on the server, its PHP function's variable; else the value the browser uploaded.</summary>
+        public string CreatePhpScript(StringCollection code) { return _method.RunsAtServer ? "$" + Name : "$this->jsonFromClient->values->" + DataPassingCodeName; }
         public CodeExpression GetReferenceCode(IMethodCompile method, CodeStatementCollection statements, bool forValue) { return new CodeArgumentReferenceExpression(Name); }
     }
 
@@ -659,6 +667,7 @@ namespace LimnorDesigner
         {
             Class = owner;
             ParameterValues = new List<ParameterValue>();
+            ActionCondition = new MathNodeRoot(string.Empty);
         }
         public ClassPointer Class { get; private set; }
         public EnumWebRunAt ScopeRunAt { get; set; }
@@ -746,7 +755,7 @@ namespace LimnorDesigner
             foreach (ParameterValue v in ParameterValues)
                 args.Add(v.JavaScript(code));
             StringBuilder sb = new StringBuilder(indent);
-            if (ActionCondition != null)
+            if (ActionCondition != null && !string.IsNullOrEmpty(ActionCondition.Expression))
                 sb.Append("if(").Append(ActionCondition.CreateJavaScriptCode(code)).Append(") ");
             if (_method is MethodReturnMethod)
                 sb.Append(((MethodReturnMethod)_method).IsAbort ? "{ JsonDataBinding.AbortEvent = true; return; }" : "return;");
@@ -936,7 +945,7 @@ namespace LimnorDesigner
                     _downloads.AddRange(a.GetServerProperties(taskId));
             }
         }
-        protected virtual bool RunsAtServer { get { return false; } }
+        protected internal virtual bool RunsAtServer { get { return false; } }
         public IList<ISourceValuePointer> UploadProperties { get { return _uploads; } }
         public IList<ISourceValuePointer> DownloadProperties { get { return _downloads; } }
         private string ParameterList(string prefix)

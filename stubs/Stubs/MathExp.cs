@@ -44,7 +44,8 @@ namespace MathExp
 
 namespace MathExp
 {
-    /// <summary>An expression: its text, and the values it reads.</summary>
+    /// <summary>An expression: its text, and the values it reads. The empty expression, an
+    /// action's condition when none is set, is always true.</summary>
     public class MathNodeRoot
     {
         public MathNodeRoot(string expression, params ISourceValuePointer[] sources)
@@ -55,7 +56,7 @@ namespace MathExp
         public string Expression { get; private set; }
         public List<ISourceValuePointer> Sources { get; private set; }
         public IList<ISourceValuePointer> GetValueSources() { return Sources; }
-        public string CreateJavaScriptCode(StringCollection code) { return Expression; }
+        public string CreateJavaScriptCode(StringCollection code) { return string.IsNullOrEmpty(Expression) ? "true" : Expression; }
         public void PrepareForCompile(IMethodCompile method) { }
         public CodeExpression ReturnCodeExpression(IMethodCompile method) { return new CodeSnippetExpression(Expression); }
     }
