@@ -563,12 +563,12 @@ namespace EvriTor
 									}
 								}
 							}
-							// Every key indexed here was added in the loop above only if at least
-							// one pointer resolved. If none did, the indexer throws.
-							savePageResourcs(string.Empty, lstResValues[string.Empty]);
+							// The loop above adds a key only if at least one pointer resolved; if
+							// none did, each language gets an empty resource list.
+							savePageResourcs(string.Empty, lstResValues.TryGetValue(string.Empty, out resValues) ? resValues : new StringCollection());
 							foreach (string lang in langs)
 							{
-								savePageResourcs(lang, lstResValues[lang]);
+								savePageResourcs(lang, lstResValues.TryGetValue(lang, out resValues) ? resValues : new StringCollection());
 							}
 							copyWebResourceFiles(lstResFiles);
 						}

@@ -333,7 +333,7 @@ namespace EvriTor
                         }
                     }
                 }
-                else if (a.ActionMethod.Owner != null && a.ActionMethod.Owner.IsSameObjectRef(owner))
+                else if (a.ActionMethod != null && a.ActionMethod.Owner != null && a.ActionMethod.Owner.IsSameObjectRef(owner))
                 {
                     return true;
                 }

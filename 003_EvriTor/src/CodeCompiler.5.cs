@@ -1416,14 +1416,13 @@ namespace EvriTor
                                                 ak.CreateJavaScript(sc0, localUploads, null, "\t");
                                                 StringCollection hiddenScript = null;
                                                 ActionClass actThis = ak as ActionClass;
-                                                // This path indexes segments 0 to 2 directly. The
-                                                // action is expected to provide all three segments
-                                                // when it has any segments.
-                                                if (actThis != null && actThis.JavascriptCodeSegments != null)
+                                                // As in the first section, each of segments 0 to 2
+                                                // is used only when the action provides it.
+                                                if (actThis != null && actThis.JavascriptCodeSegments != null && actThis.JavascriptCodeSegments.Count > 0)
                                                 {
                                                     //the first segment of JavascriptCodeSegments of this action is the expression
-                                                    string formObj = actThis.JavascriptCodeSegments[0][0];
-                                                    if (blocks[bi].BlockType == EnumWebHandlerBlockType.Confirm)
+                                                    string formObj = actThis.JavascriptCodeSegments[0] != null && actThis.JavascriptCodeSegments[0].Count > 0 ? actThis.JavascriptCodeSegments[0][0] : null;
+                                                    if (formObj != null && blocks[bi].BlockType == EnumWebHandlerBlockType.Confirm)
                                                     {
                                                         if (nextScript != null
                                                             && ak.ActionMethod != null
@@ -1444,9 +1443,12 @@ namespace EvriTor
                                                             }
                                                         }
                                                     }
-                                                    foreach (string s in actThis.JavascriptCodeSegments[1])
+                                                    if (actThis.JavascriptCodeSegments.Count > 1 && actThis.JavascriptCodeSegments[1] != null)
                                                     {
-                                                        sc0.Add(s);
+                                                        foreach (string s in actThis.JavascriptCodeSegments[1])
+                                                        {
+                                                            sc0.Add(s);
+                                                        }
                                                     }
                                                     if (hiddenScript != null)
                                                     {
@@ -1455,14 +1457,14 @@ namespace EvriTor
                                                             sc0.Add(s);
                                                         }
                                                     }
-                                                    if (actThis.JavascriptCodeSegments[2].Count > 0)
+                                                    if (actThis.JavascriptCodeSegments.Count > 2 && actThis.JavascriptCodeSegments[2] != null && actThis.JavascriptCodeSegments[2].Count > 0)
                                                     {//the last segment of JavascriptCodeSegments of this action is the confirmation check condition
                                                         sc0.Add("if(");
                                                         sc0.Add(actThis.JavascriptCodeSegments[2][0]);
                                                         sc0.Add(") {\r\n");
                                                     }
                                                     sc0.Add(string.Format(CultureInfo.InvariantCulture, "{0}JsonDataBinding.showChild({1});\r\n", Indentation.GetIndent(), formObj));
-                                                    if (actThis.JavascriptCodeSegments[2].Count > 0)
+                                                    if (actThis.JavascriptCodeSegments.Count > 2 && actThis.JavascriptCodeSegments[2] != null && actThis.JavascriptCodeSegments[2].Count > 0)
                                                     {//the last segment of JavascriptCodeSegments of this action is the confirmation check condition
                                                         sc0.Add("}\r\n");
                                                         sc0.Add("else {\r\n");
