@@ -48,8 +48,11 @@ namespace Tests
         {
             string dir;
             DataTable t = Template(out dir).GetSummaryInfo();
-            Assert.Equal("Setup template", t.Rows[2]["Value"]);
-            Assert.Equal("Intel;1033", t.Rows[6]["Value"]);
+            // only the ten set properties, however high their ids
+            Assert.Equal(new[] { 2, 3, 4, 5, 7, 9, 14, 15, 16, 18 }, t.Rows.Cast<DataRow>().Select(r => (int)r["Index"]));
+            Assert.Equal("Setup template", t.Select("Index=3")[0]["Value"]);
+            Assert.Equal("Intel;1033", t.Select("Index=7")[0]["Value"]);
+            Assert.Equal("libmsi msibuild", t.Select("Index=18")[0]["Value"]);
         }
 
         [Fact]
@@ -126,7 +129,7 @@ namespace Tests
             Assert.All(r.GetDataTable("SELECT `Attributes` FROM `Component` WHERE `Directory_`<>?", "COMMONDATAFOLDER").Rows.Cast<DataRow>(), x => Assert.Equal(256, x[0]));
             Assert.Equal("[CommonAppDataFolder][Manufacturer]\\[ProductName]", r.GetDataTable("SELECT `Target` FROM `CustomAction` WHERE `Action`=?", "DIRCA_COMMONDATAFOLDER").Rows[0][0]);
             Assert.Equal("1.0.1", r.GetDataTable("SELECT `Value` FROM `Property` WHERE `Property`=?", "ProductVersion").Rows[0][0]);
-            Assert.Equal("x64;1033", r.GetSummaryInfo().Rows[6][1]);
+            Assert.Equal("x64;1033", r.GetSummaryInfo().Select("Index=7")[0]["Value"]);
             Assert.Equal(2, r.GetDataTable("SELECT `UpgradeCode` FROM `Upgrade` WHERE `VersionMin`=? OR `VersionMax`=?", "1.0.1", "1.0.1").Rows.Count);
 
             // the cabinets hold the files; the .dbc now points at the common data folder

@@ -48,11 +48,15 @@ namespace EvveBex
             rt.Columns.Add("Index", typeof(int));
             rt.Columns.Add("Value", typeof(object));
             int n = t.PropertyCount;
-            // Summary property ids are read as 1 through PropertyCount, one row per id, keyed by
-            // that index.
-            for (int i = 1; i <= n; i++)
+            // Summary property ids run from 1 (code page) to 19 (security) and not all are set;
+            // PropertyCount is the number that are. Each set id gives one row, keyed by that id.
+            for (int i = 1; i <= 19 && rt.Rows.Count < n; i++)
             {
-                rt.Rows.Add(i, t.get_Property(i));
+                object v = t.get_Property(i);
+                if (v != null)
+                {
+                    rt.Rows.Add(i, v);
+                }
             }
             return rt;
         }
@@ -67,8 +71,11 @@ namespace EvveBex
                 var q = makeRec(name);
                 v.Execute(q);
             }
-            // Fetch returns null when no stream has that name, and the next line would then fail.
             Record r = v.Fetch();
+            if (r == null)
+            {
+                throw new Exception("Stream not found:" + name);
+            }
             MsiReadStream mr = MsiReadStream.msiReadStreamBinary;
             int n = r.get_DataSize(1);
             // In binary mode the stream comes back as a string with one byte per char. Each char
@@ -95,6 +102,10 @@ namespace EvveBex
                 v.Execute(q);
             }
             Record r = v.Fetch();
+            if (r == null)
+            {
+                throw new Exception("Binary not found:" + name);
+            }
             MsiReadStream mr = MsiReadStream.msiReadStreamBinary;
             int n = r.get_DataSize(1);
             string s = (string)r.ReadStream(1, n, mr);
