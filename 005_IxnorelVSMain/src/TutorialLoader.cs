@@ -36,7 +36,7 @@ namespace Ixnorel.VSMain
         }
         public void Show()
         {
-            if (!_started || _process.HasExited || _process.MainWindowHandle == IntPtr.Zero)
+            if (!_started || _process.HasExited)
             {
                 _started = _process.Start();
                 if (_started)

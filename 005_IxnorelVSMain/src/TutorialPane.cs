@@ -71,7 +71,7 @@ namespace Ixnorel.VSMain
                         {
                             count = 0;
                             y = 30;
-                            x = 300;
+                            x = x + 270;
                         }
                         else
                         {
