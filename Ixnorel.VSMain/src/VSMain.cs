@@ -29,7 +29,7 @@ using VSPrj;
 using LimnorDesigner.Property;
 using LimnorDesigner._Build;
 using FormComponents.WindowsManager;
-using LimnorDesigner.web;
+using LimnorDesigner.Web;
 namespace Ixnorel.VSMain
 {
     /// <summary>
@@ -97,9 +97,9 @@ namespace Ixnorel.VSMain
     [ProvideLoadKey("Standard", "1.0.0.0", "Limnor Studio", "Ixnorel Enterprises", 97)]
     [ProvideMenuResource(1000, 1)]
     [ProvideEditorExtension(typeof(EditorFactory), ".limnor", 50, ProjectGuid = "{A2FE74E1-B743-11d0-AE1A-00A0C90FFFC3}", TemplateDir = "..\\..\\Templates", NameResourceID = 105, DefaultName = "VSMain")]
-    [ProvideKeyBindingTable("32274929-3ee3-45ba-aff8-7e98fd1bde1e", 102)]
+    [ProvideKeyBindingTable(GuidList.guidVSMainEditorFactoryString, 102)]
     [ProvideEditorLogicalView(typeof(EditorFactory), "{7651a702-06e5-11d1-8ebd-00a0c90f26ea}")]
-    [Guid("AEC416DA-C9FE-487b-A4DB-87A402D4A0A1")]
+    [Guid(GuidList.guidVSMainPkgString)]
     [InstalledProductRegistration(false, "#110", "#112", "5.0", IconResourceID = 400)]//this is required so "Extensions Manager" can see this extension
     [ProvideToolWindow(typeof(TutorialPane), Style = VsDockStyle.Linked, Window = "AE98D1AC-6CCC-4b5f-91E2-DDD3EC10011F")]
     //Registers a new tool window with the shell.
