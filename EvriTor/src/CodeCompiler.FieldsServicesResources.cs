@@ -621,13 +621,13 @@ namespace EvriTor
 							CodeExpression ce2 = null;
 							// Properties that share a resource ID reuse one expression of the form
 							// ResourcesClass.CodeName.
-							if (!resCode.TryGetValue(((KeyValuePair<IProperty, uint>)enumRes.Current).Value, out ce2))
+							if (!resCode.TryGetValue(kp.Value, out ce2))
 							{
-								ResourcePointer rp = resources.GetResourcePointerById(((KeyValuePair<IProperty, uint>)enumRes.Current).Value);
+								ResourcePointer rp = resources.GetResourcePointerById(kp.Value);
 								if (rp != null)
 								{
 									ce2 = new CodePropertyReferenceExpression(new CodeTypeReferenceExpression(resources.ClassName), rp.CodeName);
-									resCode.Add(((KeyValuePair<IProperty, uint>)enumRes.Current).Value, ce2);
+									resCode.Add(kp.Value, ce2);
 								}
 							}
 							if (ce2 != null)

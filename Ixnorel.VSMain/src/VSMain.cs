@@ -53,8 +53,7 @@ namespace Ixnorel.VSMain
             if (data != null)
             {
                 ComponentSerializationService componentSerializationService = serviceProvider.GetService(typeof(ComponentSerializationService)) as ComponentSerializationService;
-                ICollection result = componentSerializationService.Deserialize(data);
-                return result;
+                return componentSerializationService.Deserialize(data);
             }
 
             return new object[0];
